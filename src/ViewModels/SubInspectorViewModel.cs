@@ -623,8 +623,8 @@ public class SubInspectorViewModel : ViewModelBase
     /// </summary>
     private static int GetFilterSortOrder(string filterName)
     {
-        // An upper-invariant match makes "Ha", "ha" and "HA" equivalent; the "Hα" label can only
-        // match if ToUpperInvariant leaves α unchanged.
+        // An upper-invariant match makes "Ha", "ha" and "HA" equivalent; the "Hα" label upper-cases
+        // to "HΑ" with a Greek capital alpha (\u0391), which the Hα case lists.
         switch (filterName.ToUpperInvariant())
         {
             case "LUMINANCE":
@@ -641,7 +641,7 @@ public class SubInspectorViewModel : ViewModelBase
             case "BLUE":
             case "B":
                 return 3;
-            case "Hα" or "HA" or "H-ALPHA" or "H":
+            case "H\u0391" or "HA" or "H-ALPHA" or "H":
                 return 4;
             case "OIII" or "O3" or "O":
                 return 5;
