@@ -404,7 +404,7 @@ public class ImageThumbnail : ViewModelBase
             return System.Windows.Media.Color.FromRgb(160, 30, 30);
         if (name == "O" || name.Contains("OIII") || name.Contains("O3") || name.Contains("OXYGEN"))
             return System.Windows.Media.Color.FromRgb(0, 180, 180);
-        if (name.Contains("NII") || name.Contains("N2") || name.Contains("NITROGEN"))
+        if (name == "N" || name.Contains("NII") || name.Contains("N2") || name.Contains("NITROGEN"))
             return System.Windows.Media.Color.FromRgb(200, 100, 50);
         if (name == "L" || name.Contains("LUMINANCE") || name.Contains("LUM") || name.Contains("CLEAR"))
             return System.Windows.Media.Color.FromRgb(200, 200, 200);
