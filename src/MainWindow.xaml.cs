@@ -128,9 +128,9 @@ public partial class MainWindow : Window
         if (e.Data.GetDataPresent(DataFormats.FileDrop))
         {
             var data = e.Data.GetData(DataFormats.FileDrop) as string[];
-            // Only the first dropped path is checked, and the overlay shows only for a folder.
+            // Only the first dropped path is checked: a folder, or a file whose folder is loaded.
             if (data is { Length: > 0 } &&
-                Directory.Exists(data[0]))
+                (Directory.Exists(data[0]) || File.Exists(data[0])))
             {
                 e.Effects = DragDropEffects.Copy;
                 DropOverlay.Visibility = Visibility.Visible;
