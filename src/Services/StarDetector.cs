@@ -10,8 +10,8 @@ public class StarDetectionResult
 }
 
 /// <summary>
-/// Finds stars as local maxima above the background noise and measures each one's half-flux
-/// radius, FWHM and eccentricity from its flux-weighted moments.
+/// Finds stars as local maxima above the background noise and measures each one's HFR
+/// (flux-weighted mean radius), FWHM and eccentricity from its flux-weighted moments.
 /// </summary>
 public static class StarDetector
 {
