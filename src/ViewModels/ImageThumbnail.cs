@@ -119,10 +119,10 @@ public class ImageThumbnail : ViewModelBase
     /// </summary>
     public void ApplyStarDetection(JALVOTRO.Blinker.PC.Services.StarDetectionResult result)
     {
-        CalcHfrValue = result.MedianHFR > 0 ? $"{result.MedianHFR:F2}" : "";
-        CalcFwhmValue = result.MedianFWHM > 0 ? $"{result.MedianFWHM:F2}" : "";
+        CalcHfrValue = result.MedianHFR > 0 ? result.MedianHFR.ToString("F2", CultureInfo.InvariantCulture) : "";
+        CalcFwhmValue = result.MedianFWHM > 0 ? result.MedianFWHM.ToString("F2", CultureInfo.InvariantCulture) : "";
         CalcStarCount = result.StarCount > 0 ? $"{result.StarCount}" : "";
-        CalcEccentricity = result.MedianEccentricity > 0 ? $"{result.MedianEccentricity:F2}" : "";
+        CalcEccentricity = result.MedianEccentricity > 0 ? result.MedianEccentricity.ToString("F2", CultureInfo.InvariantCulture) : "";
     }
 
     public System.Windows.Media.Imaging.BitmapSource? Thumbnail
@@ -256,7 +256,7 @@ public class ImageThumbnail : ViewModelBase
             if (double.TryParse(hfrVal, NumberStyles.Float, CultureInfo.InvariantCulture, out var hfr))
             {
                 HfrLabel = "HFR";
-                HfrValue = $"{hfr:F2}";
+                HfrValue = hfr.ToString("F2", CultureInfo.InvariantCulture);
             }
         }
         else if (h.TryGetValue("FWHM", out var fwhmVal))
@@ -264,7 +264,7 @@ public class ImageThumbnail : ViewModelBase
             if (double.TryParse(fwhmVal, NumberStyles.Float, CultureInfo.InvariantCulture, out var fwhm))
             {
                 HfrLabel = "FWHM";
-                HfrValue = $"{fwhm:F2}";
+                HfrValue = fwhm.ToString("F2", CultureInfo.InvariantCulture);
             }
         }
         else
@@ -289,7 +289,7 @@ public class ImageThumbnail : ViewModelBase
                 if (numEnd > 0 && double.TryParse(afterHfr[..numEnd], NumberStyles.Float, CultureInfo.InvariantCulture, out var inferredHfr))
                 {
                     HfrLabel = "HFR";
-                    HfrValue = $"{inferredHfr:F2}";
+                    HfrValue = inferredHfr.ToString("F2", CultureInfo.InvariantCulture);
                 }
             }
         }
@@ -298,7 +298,7 @@ public class ImageThumbnail : ViewModelBase
         if (h.TryGetValue("MPSAS", out var sqmVal) || h.TryGetValue("SQM", out sqmVal))
         {
             if (double.TryParse(sqmVal, NumberStyles.Float, CultureInfo.InvariantCulture, out var sqm))
-                SqmValue = $"{sqm:F2}";
+                SqmValue = sqm.ToString("F2", CultureInfo.InvariantCulture);
         }
         else
         {
@@ -318,7 +318,7 @@ public class ImageThumbnail : ViewModelBase
                     numEnd++;
                 }
                 if (numEnd > 0 && double.TryParse(afterSqm[..numEnd], NumberStyles.Float, CultureInfo.InvariantCulture, out var inferredSqm))
-                    SqmValue = $"{inferredSqm:F2}";
+                    SqmValue = inferredSqm.ToString("F2", CultureInfo.InvariantCulture);
             }
         }
 
