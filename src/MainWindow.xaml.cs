@@ -26,6 +26,12 @@ public partial class MainWindow : Window
         _viewModel = new SubInspectorViewModel();
         InitializeComponent();
         DataContext = _viewModel;
+        // Clearing Images (a load or a sort) drops the shift-click anchor, whose index is then stale.
+        _viewModel.Images.CollectionChanged += (_, e) =>
+        {
+            if (e.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Reset)
+                _lastClickedIndex = -1;
+        };
 
         // Restore window placement and persisted series visibility
         var placement = WindowSettings.Restore(this);

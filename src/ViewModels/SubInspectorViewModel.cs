@@ -608,6 +608,7 @@ public class SubInspectorViewModel : ViewModelBase
         // The collection is rebuilt in place rather than replaced, because the Images property is
         // get-only and the view stays bound to this instance.
         Images.Clear();
+        _lastGraphClickedIndex = -1;
         foreach (var item in sortedList)
             Images.Add(item);
 
@@ -1408,6 +1409,7 @@ public class SubInspectorViewModel : ViewModelBase
 
         StopBlink();
         Images.Clear();
+        _lastGraphClickedIndex = -1;
         FolderPath = folderPath;
         IsLoading = true;
         IsAnalysisComplete = false;
