@@ -1410,6 +1410,8 @@ public class SubInspectorViewModel : ViewModelBase
         StopBlink();
         Images.Clear();
         _lastGraphClickedIndex = -1;
+        SelectedImage = null;
+        NotifyRejectedCountChanged();
         FolderPath = folderPath;
         IsLoading = true;
         IsAnalysisComplete = false;
