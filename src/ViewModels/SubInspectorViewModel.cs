@@ -579,9 +579,9 @@ public class SubInspectorViewModel : ViewModelBase
                 sorted = ordered.ThenByWithDirection(i => i.DateValue, _sortAscending);
                 break;
             case "Filter":
-                // For the Filter sort, frames inside a group follow file order by SubId and ignore
-                // the sort direction.
-                sorted = ordered.ThenBy(i => i.SubId);
+                // For the Filter sort, frames inside a group follow file order by SubId, in the
+                // sort direction.
+                sorted = ordered.ThenByWithDirection(i => i.SubId, _sortAscending);
                 break;
             case "FWHM":
                 sorted = ordered.ThenByWithDirection(i => double.TryParse(i.CalcFwhmValue, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var v) ? v : double.MaxValue, _sortAscending);
