@@ -429,6 +429,7 @@ public class SubInspectorViewModel : ViewModelBase
     {
         OnPropertyChanged(nameof(RejectedCount));
         OnPropertyChanged(nameof(RejectButtonText));
+        UpdateRanges();
         // Every rejection change refreshes the graph so its red reject bands track the current
         // state.
         if (_isGraphPanelVisible)
