@@ -538,8 +538,9 @@ public class SubInspectorViewModel : ViewModelBase
             }
         }
 
-        // This code also runs after cancellation, because the break only leaves the loop; scores,
-        // ranges and the graph are then recomputed from partial results.
+        // A cancelled run stops here: whoever cancelled it (a new load or a new run) owns the
+        // state from now on.
+        if (ct.IsCancellationRequested) return;
         IsCalculating = false;
         IsAnalysisComplete = true;
         AnalyzeButtonText = "Analyze";
@@ -1405,6 +1406,8 @@ public class SubInspectorViewModel : ViewModelBase
         // cleared, so they cannot write into the new list of items.
         _loadCts?.Cancel();
         _calcCts?.Cancel();
+        IsCalculating = false;
+        AnalyzeButtonText = "Analyze";
         _loadCts = new CancellationTokenSource();
         var ct = _loadCts.Token;
 
