@@ -1104,6 +1104,8 @@ public class SubInspectorViewModel : ViewModelBase
             TitleColor = OxyPlot.OxyColor.Parse("#DCDCDC"),
             Padding = new OxyThickness(8, 8, 8, 8),
         };
+        // The legend names each series; it stands outside the plot area so it hides no point.
+        model.Legends.Add(new OxyPlot.Legends.Legend { LegendPlacement = OxyPlot.Legends.LegendPlacement.Outside });
 
         // Helper: min-max normalize a point list to 0..1 (skip NaN entries)
         List<OxyPlot.DataPoint> Normalize(List<OxyPlot.DataPoint> pts)
@@ -1236,8 +1238,8 @@ public class SubInspectorViewModel : ViewModelBase
                 StrokeThickness = hidden ? 0 : 1.5,
             };
 
-            // A hidden series keeps a faded legend entry but has no points, so it can be clicked
-            // to turn it back on.
+            // A hidden series keeps a legend entry but has no points; its graph check box turns it
+            // back on.
             if (!hidden)
                 line.Points.AddRange(Normalize(points));
 
