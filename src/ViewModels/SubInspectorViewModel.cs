@@ -953,7 +953,6 @@ public class SubInspectorViewModel : ViewModelBase
 
         AutoSelectStatus = newlyRejected > 0 ? $"Rejected {newlyRejected}" : "";
         NotifyRejectedCountChanged();
-        UpdateRanges();
     }
 
     private void UndoAutoSelect()
