@@ -1473,6 +1473,17 @@ public class SubInspectorViewModel : ViewModelBase
         // The first file sets the stretch for every other thumbnail, so all frames share one
         // brightness mapping.
         var refData = await Task.Run(() => ImageLoader.LoadImageData(firstItem.FilePath, size), ct);
+        // An unreadable file is marked failed and the next one is tried as the first file.
+        int firstIndex = 0;
+        while (!ct.IsCancellationRequested && (refData is null || refData.Pixels.Length == 0)
+               && firstIndex + 1 < Images.Count)
+        {
+            firstItem.IsLoading = false;
+            firstItem.IsFailed = true;
+            LoadedCount++;
+            firstItem = Images[++firstIndex];
+            refData = await Task.Run(() => ImageLoader.LoadImageData(firstItem.FilePath, size), ct);
+        }
 
         if (ct.IsCancellationRequested) return;
 
@@ -1496,7 +1507,7 @@ public class SubInspectorViewModel : ViewModelBase
             LoadedCount++;
         }
 
-        // If the first file fails, the whole load stops; the other items stay in their loading
+        // If no file can be read, the load stops here, with every item in its failed
         // state.
         if (_referenceStretch is null)
         {
@@ -1514,7 +1525,7 @@ public class SubInspectorViewModel : ViewModelBase
         using var semaphore = new SemaphoreSlim(concurrency);
 
         // Load remaining images in parallel — no Task.Delay, let them run at full speed
-        var imageTasks = Images.Skip(1).ToList().Select(async item =>
+        var imageTasks = Images.Skip(firstIndex + 1).ToList().Select(async item =>
         {
             await semaphore.WaitAsync(ct);
             try
