@@ -42,6 +42,7 @@ public class SubInspectorViewModel : ViewModelBase
     private int _lastGraphClickedIndex = -1;
     private readonly HashSet<string> _hiddenGraphSeries = new();
     private CancellationTokenSource? _calcCts;
+    private CancellationTokenSource? _reloadCts;
     private bool _isCalculating;
     private bool _isAnalysisComplete;
     private string _analyzeButtonText = "Analyze";
@@ -1407,6 +1408,7 @@ public class SubInspectorViewModel : ViewModelBase
         // cleared, so they cannot write into the new list of items.
         _loadCts?.Cancel();
         _calcCts?.Cancel();
+        _reloadCts?.Cancel();
         IsCalculating = false;
         AnalyzeButtonText = "Analyze";
         _loadCts = new CancellationTokenSource();
@@ -1583,6 +1585,8 @@ public class SubInspectorViewModel : ViewModelBase
         string failedSuffix = failedCount > 0 ? $" ({failedCount} failed)" : "";
         StatusText = $"Loaded {Images.Count} images{failedSuffix} from {Path.GetFileName(folderPath)}";
         IsLoading = false;
+        // A size change during the load was held back; the frames are reloaded at that size now.
+        if (size != _thumbnailSize) ReloadAllAtNewSize();
 
         // Sort by filter name so channels are grouped on load
         _currentSort = "Filter";
@@ -1605,6 +1609,12 @@ public class SubInspectorViewModel : ViewModelBase
     /// </summary>
     private async void ReloadAllAtNewSize()
     {
+        // A load in progress keeps its own size and reloads at the new one when it ends. A later
+        // size change cancels an earlier reload, so the last size wins.
+        if (IsLoading) return;
+        _reloadCts?.Cancel();
+        _reloadCts = new CancellationTokenSource();
+        var ct = _reloadCts.Token;
         var itemsSnapshot = Images.ToList()
             .Where(i => !i.IsFailed)
             .ToList();
@@ -1616,8 +1626,8 @@ public class SubInspectorViewModel : ViewModelBase
 
         // Compute first image stretch for consistency
         var firstItem = itemsSnapshot[0];
-        // This reload takes no cancellation token, so a later size change can race an earlier one.
         var refData = await Task.Run(() => ImageLoader.LoadImageData(firstItem.FilePath, size));
+        if (ct.IsCancellationRequested) return;
         // If the first image can no longer be read, the whole reload stops and the thumbnails keep
         // their old size.
         if (refData is null || refData.Pixels.Length == 0) return;
@@ -1627,6 +1637,7 @@ public class SubInspectorViewModel : ViewModelBase
         var stretchParams = _referenceStretch;
 
         var refBitmap = await Task.Run(() => AutoStretch.ApplyStretch(refData, stretchParams));
+        if (ct.IsCancellationRequested) return;
 
         firstItem.RawData = refData;
         firstItem.Thumbnail = refBitmap;
@@ -1647,6 +1658,7 @@ public class SubInspectorViewModel : ViewModelBase
                 });
                 Application.Current?.Dispatcher.Invoke(() =>
                 {
+                    if (ct.IsCancellationRequested) return;
                     item.RawData = data;
                     item.Thumbnail = thumb;
                 });
@@ -1654,6 +1666,7 @@ public class SubInspectorViewModel : ViewModelBase
             finally { semaphore.Release(); }
         });
         await Task.WhenAll(tasks);
+        if (ct.IsCancellationRequested) return;
         StatusText = $"{Images.Count} images at {size}px";
     }
 
