@@ -1475,15 +1475,14 @@ public class SubInspectorViewModel : ViewModelBase
         // The first file sets the stretch for every other thumbnail, so all frames share one
         // brightness mapping.
         var refData = await Task.Run(() => ImageLoader.LoadImageData(firstItem.FilePath, size), ct);
-        // An unreadable file is marked failed and the next one is tried as the first file.
-        int firstIndex = 0;
+        // An unreadable file is marked failed and the next one still loading takes its place.
         while (!ct.IsCancellationRequested && (refData is null || refData.Pixels.Length == 0)
-               && firstIndex + 1 < Images.Count)
+               && Images.Any(i => i.IsLoading && i != firstItem))
         {
             firstItem.IsLoading = false;
             firstItem.IsFailed = true;
             LoadedCount++;
-            firstItem = Images[++firstIndex];
+            firstItem = Images.First(i => i.IsLoading);
             refData = await Task.Run(() => ImageLoader.LoadImageData(firstItem.FilePath, size), ct);
         }
 
@@ -1527,7 +1526,7 @@ public class SubInspectorViewModel : ViewModelBase
         using var semaphore = new SemaphoreSlim(concurrency);
 
         // Load remaining images in parallel — no Task.Delay, let them run at full speed
-        var imageTasks = Images.Skip(firstIndex + 1).ToList().Select(async item =>
+        var imageTasks = Images.Where(i => i.IsLoading).ToList().Select(async item =>
         {
             await semaphore.WaitAsync(ct);
             try
