@@ -1226,15 +1226,15 @@ public class SubInspectorViewModel : ViewModelBase
             bool hidden = _hiddenGraphSeries.Contains(title);
 
             // Hidden series: shown in legend but no visible trace
-            var baseColor2 = OxyPlot.OxyColor.Parse(color);
+            var baseColor = OxyPlot.OxyColor.Parse(color);
             var line = new LineSeries
             {
                 Title = title,
                 YAxisKey = "norm",
-                Color = hidden ? OxyPlot.OxyColor.FromAColor(90, baseColor2) : baseColor2,
+                Color = hidden ? OxyPlot.OxyColor.FromAColor(90, baseColor) : baseColor,
                 MarkerType = hidden ? OxyPlot.MarkerType.None : OxyPlot.MarkerType.Circle,
                 MarkerSize = 3,
-                MarkerFill = baseColor2,
+                MarkerFill = baseColor,
                 StrokeThickness = hidden ? 0 : 1.5,
             };
 
