@@ -1034,7 +1034,7 @@ public class SubInspectorViewModel : ViewModelBase
         OnPropertyChanged(nameof(IsGraphScoreVisible));
     }
 
-    private void ToggleSeriesVisible(string title, bool visible, [System.Runtime.CompilerServices.CallerMemberName] string? propertyName = null)
+    private void SetSeriesVisible(string title, bool visible, [System.Runtime.CompilerServices.CallerMemberName] string? propertyName = null)
     {
         if (visible)
             _hiddenGraphSeries.Remove(title);
@@ -1048,43 +1048,43 @@ public class SubInspectorViewModel : ViewModelBase
     public bool IsGraphMeanVisible
     {
         get => !_hiddenGraphSeries.Contains("Mean");
-        set { ToggleSeriesVisible("Mean", value); }
+        set { SetSeriesVisible("Mean", value); }
     }
 
     public bool IsGraphHfrVisible
     {
         get => !_hiddenGraphSeries.Contains("HFR");
-        set { ToggleSeriesVisible("HFR", value); }
+        set { SetSeriesVisible("HFR", value); }
     }
 
     public bool IsGraphFwhmVisible
     {
         get => !_hiddenGraphSeries.Contains("FWHM");
-        set { ToggleSeriesVisible("FWHM", value); }
+        set { SetSeriesVisible("FWHM", value); }
     }
 
     public bool IsGraphStarsVisible
     {
         get => !_hiddenGraphSeries.Contains("Stars");
-        set { ToggleSeriesVisible("Stars", value); }
+        set { SetSeriesVisible("Stars", value); }
     }
 
     public bool IsGraphEccentricityVisible
     {
         get => !_hiddenGraphSeries.Contains("Eccentricity");
-        set { ToggleSeriesVisible("Eccentricity", value); }
+        set { SetSeriesVisible("Eccentricity", value); }
     }
 
     public bool IsGraphSqmVisible
     {
         get => !_hiddenGraphSeries.Contains("SQM");
-        set { ToggleSeriesVisible("SQM", value); }
+        set { SetSeriesVisible("SQM", value); }
     }
 
     public bool IsGraphScoreVisible
     {
         get => !_hiddenGraphSeries.Contains("Score");
-        set { ToggleSeriesVisible("Score", value); }
+        set { SetSeriesVisible("Score", value); }
     }
 
     private void RebuildGraphModel()
