@@ -1535,12 +1535,12 @@ public class SubInspectorViewModel : ViewModelBase
 
                 var (data, bitmap) = await Task.Run(() =>
                 {
-                    var fitsData = ImageLoader.LoadImageData(item.FilePath, size);
-                    if (fitsData is null || fitsData.Pixels.Length == 0)
+                    var loaded = ImageLoader.LoadImageData(item.FilePath, size);
+                    if (loaded is null || loaded.Pixels.Length == 0)
                         return ((ImageData?)null, (BitmapSource?)null);
 
-                    var thumb = AutoStretch.ApplyStretch(fitsData, stretchParams);
-                    return (fitsData, thumb);
+                    var thumb = AutoStretch.ApplyStretch(loaded, stretchParams);
+                    return (loaded, thumb);
                 }, ct);
 
                 Application.Current?.Dispatcher.Invoke(() =>
