@@ -710,14 +710,14 @@ public class SubInspectorViewModel : ViewModelBase
 
             for (int k = 0; k < items.Count; k++)
             {
-                var tuples = new List<(double normalized, double weight)>();
+                var metrics = new List<(double normalized, double weight)>();
 
                 // HFR: lower is better
                 if (hfrValues[k].HasValue)
                 {
                     var n = NormalizeInverted(hfrValues[k]!.Value, hfrValues);
                     if (n.HasValue)
-                        tuples.Add((n.Value, WeightHfr));
+                        metrics.Add((n.Value, WeightHfr));
                 }
 
                 // FWHM: lower is better
@@ -725,7 +725,7 @@ public class SubInspectorViewModel : ViewModelBase
                 {
                     var n = NormalizeInverted(fwhmValues[k]!.Value, fwhmValues);
                     if (n.HasValue)
-                        tuples.Add((n.Value, WeightFwhm));
+                        metrics.Add((n.Value, WeightFwhm));
                 }
 
                 // Star count: higher is better
@@ -733,7 +733,7 @@ public class SubInspectorViewModel : ViewModelBase
                 {
                     var n = NormalizeDirect(starValues[k]!.Value, starValues);
                     if (n.HasValue)
-                        tuples.Add((n.Value, WeightStars));
+                        metrics.Add((n.Value, WeightStars));
                 }
 
                 // Eccentricity: lower is better
@@ -741,7 +741,7 @@ public class SubInspectorViewModel : ViewModelBase
                 {
                     var n = NormalizeInverted(eccentricityValues[k]!.Value, eccentricityValues);
                     if (n.HasValue)
-                        tuples.Add((n.Value, WeightEccentricity));
+                        metrics.Add((n.Value, WeightEccentricity));
                 }
 
                 // Mean: closer to the group median is better
@@ -749,17 +749,17 @@ public class SubInspectorViewModel : ViewModelBase
                 {
                     var n = NormalizeConsistency(meanValues[k]!.Value, meanValues);
                     if (n.HasValue)
-                        tuples.Add((n.Value, WeightMean));
+                        metrics.Add((n.Value, WeightMean));
                 }
 
                 // The score is a weighted mean over only the metrics that are present, so a
                 // missing metric removes its weight instead of counting as zero. For example, HFR
                 // 1.0 at weight 1.0 plus stars 0.5 at weight 0.8 gives (1.0 + 0.4) / 1.8 × 100,
                 // which rounds to 78.
-                if (tuples.Count > 0)
+                if (metrics.Count > 0)
                 {
-                    double sumNormalizedWeighted = tuples.Sum(x => x.normalized * x.weight);
-                    double sumWeights = tuples.Sum(x => x.weight);
+                    double sumNormalizedWeighted = metrics.Sum(x => x.normalized * x.weight);
+                    double sumWeights = metrics.Sum(x => x.weight);
                     items[k].Score = (int)Math.Round(sumNormalizedWeighted / sumWeights * 100);
                 }
                 else
