@@ -240,7 +240,7 @@ public class ImageThumbnail : ViewModelBase
         {
             FilterName = NormalizeFilterName(filterVal);
             FilterColor = new System.Windows.Media.SolidColorBrush(GetFilterColor(filterVal));
-            ((System.Windows.Media.SolidColorBrush)FilterColor).Freeze();
+            FilterColor.Freeze();
         }
 
         // Exposure
