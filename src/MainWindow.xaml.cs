@@ -70,14 +70,13 @@ public partial class MainWindow : Window
         if (categoryAxis == null) return;
 
         var position = e.GetPosition(GraphPlotView);
-        var oxyPoint = new OxyPlot.ScreenPoint(position.X, position.Y);
 
-        if (!model.PlotArea.Contains(oxyPoint.X, oxyPoint.Y))
+        if (!model.PlotArea.Contains(position.X, position.Y))
             return;
 
         // The category axis places frame i at position i, so rounding picks the nearest frame: 3.4
         // selects index 3 and 3.6 selects index 4.
-        var dataX = categoryAxis.InverseTransform(oxyPoint.X);
+        var dataX = categoryAxis.InverseTransform(position.X);
         int index = (int)Math.Round(dataX);
 
         if (index < 0 || index >= _viewModel.Images.Count) return;
