@@ -1614,7 +1614,7 @@ public class SubInspectorViewModel : ViewModelBase
         _reloadCts?.Cancel();
         _reloadCts = new CancellationTokenSource();
         var ct = _reloadCts.Token;
-        var itemsSnapshot = Images.ToList()
+        var itemsSnapshot = Images
             .Where(i => !i.IsFailed)
             .ToList();
         if (itemsSnapshot.Count == 0) return;
